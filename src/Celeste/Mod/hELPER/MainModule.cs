@@ -1,5 +1,4 @@
 using Celeste;
-using FMOD.Studio;
 using Microsoft.Xna.Framework;
 using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
