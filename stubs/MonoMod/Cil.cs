@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Mono.Cecil.Cil;
 
 namespace MonoMod.Cil
@@ -12,14 +11,12 @@ namespace MonoMod.Cil
     {
         public delegate void Manipulator(ILContext il);
 
-        public readonly MethodBase Method;
         /// <summary>Operands are kept as they are: a reflection member, a value, an Instruction,
         /// an ILLabel or a delegate.</summary>
         public readonly List<Instruction> Instrs;
 
-        public ILContext(MethodBase method, List<Instruction> instrs)
+        public ILContext(List<Instruction> instrs)
         {
-            Method = method;
             Instrs = instrs;
         }
     }

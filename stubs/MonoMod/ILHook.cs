@@ -90,7 +90,7 @@ namespace MonoMod.RuntimeDetour
                 }
             }
 
-            ILContext context = new ILContext(original, instrs);
+            ILContext context = new ILContext(instrs);
             manipulators[original].ForEach(manipulator => manipulator(context));
 
             Dictionary<Instruction, Label> newLabels = new Dictionary<Instruction, Label>();
