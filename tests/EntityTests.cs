@@ -6,8 +6,6 @@ using Xunit;
 
 public class EntityTests
 {
-    private static string Decal(int id, int x, string more = "") => $"<e name='hELPER/CustomDecal' id='{id}' x='{x}' y='24' decalPath='rock' {more}/>";
-
     private static string ColourChange(string affectedTypes) => $"<t name='hELPER/ColourChangeTrigger' id='9' x='0' y='0' width='40' height='40' colour='#80FF0000' affectedTypes='{affectedTypes}'/>";
 
     private static Color ColourOf(Entity entity) => entity.Components.OfType<Image>().Single().Color;
@@ -15,7 +13,7 @@ public class EntityTests
     [Fact]
     public void ColourChangeTintsTheImagesOfEntitiesInItsBoundsEdgesIncluded()
     {
-        Level level = Maps.Load(Decal(2, 40) + Decal(3, 41), ColourChange(""));
+        Level level = Maps.Load(Maps.Decal(2, 40) + Maps.Decal(3, 41), ColourChange(""));
         Assert.Equal(new Color(255, 0, 0, 128), ColourOf(level.Named("CustomDecal")));
         Assert.Equal(new Color(255, 0, 0, 128), ColourOf(level.Player()));
         Assert.Equal(Color.White, ColourOf(level.Named("CustomDecal", 1)));
@@ -26,7 +24,7 @@ public class EntityTests
     [InlineData("Celeste.Player,Celeste.Mod.hELPER.CustomDecal", true)]
     public void ColourChangeTintsOnlyTheListedTypes(string affectedTypes, bool playerTinted)
     {
-        Level level = Maps.Load(Decal(2, 40), ColourChange(affectedTypes));
+        Level level = Maps.Load(Maps.Decal(2, 40), ColourChange(affectedTypes));
         Assert.Equal(new Color(255, 0, 0, 128), ColourOf(level.Named("CustomDecal")));
         Assert.Equal(playerTinted, ColourOf(level.Player()) != Color.White);
     }
@@ -34,7 +32,7 @@ public class EntityTests
     [Fact]
     public void DecalIsDrawnAsSetAndKillsThePlayerOnTouch()
     {
-        Level level = Maps.Load(Decal(2, 32, "flipX='true' flipY='true' rotation='0.5' depth='10'"));
+        Level level = Maps.Load(Maps.Decal(2, 32, "flipX='true' flipY='true' rotation='0.5' depth='10'"));
         Assert.Equal("decals/rock at {X:40 Y:40} origin {X:0 Y:8} colour {R:255 G:255 B:255 A:255} flipX True flipY True rotation 0.5", level.RenderLines()[0]);
         level.Run(1);
         Assert.False(level.Player().Dead);
@@ -49,7 +47,7 @@ public class EntityTests
     [InlineData("BottomRight", -16, 8)]
     public void DecalOriginComesFromItsTable(string origin, float x, float y)
     {
-        Level level = Maps.Load(Decal(2, 32, $"decalOrigin='{origin}'"));
+        Level level = Maps.Load(Maps.Decal(2, 32, $"decalOrigin='{origin}'"));
         Assert.Equal(new Vector2(x, y), level.Named("CustomDecal").Components.OfType<Image>().Single().Origin);
     }
 

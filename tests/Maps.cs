@@ -40,6 +40,9 @@ static class Maps
         return level;
     }
 
+    /// <summary>A 16x8 decals/rock at y 24.</summary>
+    public static string Decal(int id, int x, string more = "") => $"<e name='hELPER/CustomDecal' id='{id}' x='{x}' y='24' decalPath='rock' {more}/>";
+
     public static Player Player(this Level level) => level.Entities.FindFirst<Player>();
 
     public static Entity Named(this Level level, string typeName, int index = 0) => level.Entities.Where(e => e.GetType().Name == typeName).ElementAt(index);

@@ -9,8 +9,6 @@ public class SpriteReplaceTests
     private const string Old = "player/idle00 player/idle01 player/run00";
     private const string New = "other/idle00 other/idle01 other/idle02 other/run00";
 
-    private static string Decal(int id, int x) => $"<e name='hELPER/CustomDecal' id='{id}' x='{x}' y='24' decalPath='rock'/>";
-
     private static string Replace(int x, string more) => $"<t name='hELPER/SpriteReplaceTrigger' id='9' x='{x}' y='0' width='48' height='48' {more}/>";
 
     /// <summary>The frames of each Sprite and the texture of each Image, under characters/ or decals/.</summary>
@@ -28,7 +26,7 @@ public class SpriteReplaceTests
     [Fact]
     public void ReplacesTheFramesOfSpritesAndTheTexturesOfImagesInItsZoneOnLoad()
     {
-        Level level = Maps.Load(Decal(2, 32), Replace(0, "spritePath='characters/other'"));
+        Level level = Maps.Load(Maps.Decal(2, 32), Replace(0, "spritePath='characters/other'"));
         Sprite sprite = level.Player().Sprite;
         Assert.Equal(New + " other/rock", Paths(level.Player(), level.Named("CustomDecal")));
         Assert.Equal("characters/other", sprite.Path);
@@ -55,7 +53,7 @@ public class SpriteReplaceTests
     [Fact]
     public void SpriteBankNameGivesItsAnimationsAndLeavesImagesAlone()
     {
-        Level level = Maps.Load(Decal(2, 32), Replace(0, "spritePath='$ghost'"));
+        Level level = Maps.Load(Maps.Decal(2, 32), Replace(0, "spritePath='$ghost'"));
         Assert.Equal("ghost/idle00 player/run00 decals/rock", Paths(level.Player(), level.Named("CustomDecal")));
     }
 
@@ -64,7 +62,7 @@ public class SpriteReplaceTests
     [InlineData("targetIDs='3'", Old + " decals/rock other/rock")]
     public void SelectsByTypeInItsZoneOrByIDAnywhere(string selection, string paths)
     {
-        Level level = Maps.Load(Decal(2, 32) + Decal(3, 100), Replace(0, "spritePath='characters/other' " + selection));
+        Level level = Maps.Load(Maps.Decal(2, 32) + Maps.Decal(3, 100), Replace(0, "spritePath='characters/other' " + selection));
         Assert.Equal(paths, Paths(level.Player(), level.Named("CustomDecal"), level.Named("CustomDecal", 1)));
     }
 
@@ -75,7 +73,7 @@ public class SpriteReplaceTests
     [InlineData("Sprites", false, "other/player/idle00 other/player/idle01 other/player/run00 other/rock other/moss other/ghost/idle00")]
     public void CommonBasePathAndForceOldNamesBuildTheNewPaths(string commonBasePath, bool forceOldNames, string paths)
     {
-        Level level = Maps.Load(Decal(2, 72), Replace(60, $"spritePath='characters/other' onLoad='false' commonBasePath='{commonBasePath}' forceOldNames='{forceOldNames}'"));
+        Level level = Maps.Load(Maps.Decal(2, 72), Replace(60, $"spritePath='characters/other' onLoad='false' commonBasePath='{commonBasePath}' forceOldNames='{forceOldNames}'"));
         Entity decal = level.Named("CustomDecal");
         decal.Add(new Image(GFX.Game["decals/sub/moss"]));
         decal.Add(GFX.SpriteBank.Create("ghost"));
