@@ -33,18 +33,18 @@ public class EntityTests
     public void DecalIsDrawnAsSetAndKillsThePlayerOnTouch()
     {
         Level level = Maps.Load(Maps.Decal(2, 32, "flipX='true' flipY='true' rotation='0.5' depth='10'"));
-        Assert.Equal("decals/rock at {X:40 Y:40} origin {X:0 Y:8} colour {R:255 G:255 B:255 A:255} flipX True flipY True rotation 0.5", level.RenderLines()[0]);
+        Assert.Equal("decals/rock at {X:40 Y:40} origin {X:8 Y:8} colour {R:255 G:255 B:255 A:255} flipX True flipY True rotation 0.5", level.RenderLines()[0]);
         level.Run(1);
         Assert.False(level.Player().Dead);
 
-        level.Player().Position = new Vector2(44, 60);
+        level.Player().Position = new Vector2(44, 45);
         level.Run(1);
         Assert.True(level.Player().Dead);
     }
 
     [Theory]
     [InlineData("TopLeft", 0, 0)]
-    [InlineData("BottomRight", -16, 8)]
+    [InlineData("BottomRight", 16, 8)]
     public void DecalOriginComesFromItsTable(string origin, float x, float y)
     {
         Level level = Maps.Load(Maps.Decal(2, 32, $"decalOrigin='{origin}'"));

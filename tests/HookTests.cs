@@ -65,6 +65,18 @@ public class HookTests : IDisposable
         Assert.Equal(0, partial.Last());
     }
 
+    [Fact]
+    public void FlagChangeDuringASweepSweepsBack()
+    {
+        Level level = Maps.Load(Beam("").Replace("easingDuration='0.5'", "easingDuration='2'"));
+        level.Session.SetFlag("lit");
+        level.Run(90);
+        Assert.Contains(8, level.Rays());
+        level.Session.SetFlag("lit", false);
+        level.Run(200);
+        Assert.All(level.Rays(), length => Assert.Equal(64, length));
+    }
+
     [Theory]
     [InlineData("", new float[] { 8, 8, 64, 64 })]
     [InlineData("flipped='true'", new float[] { 64, 64, 8, 8 })]

@@ -16,7 +16,7 @@ static class Maps
         + "characters/other/player/idle00 characters/other/player/idle01 characters/other/player/run00 characters/other/ghost/idle00 "
         + "decals/rock decals/sub/moss characters/other/rock characters/other/moss characters/otherrock characters/othersub/moss";
     const string Sprites = "<player path='characters/player/' start='idle'><Anim id='idle' path='idle' delay='0.1'/><Anim id='run' path='run' delay='0.1'/></player>"
-        + "<ghost path='characters/ghost/' start='idle'><Anim id='idle' path='idle' delay='0.1'/></ghost>";
+        + "<ghost path='characters/ghost/' start='idle'><Anim id='idle' path='idle' delay='0.1'/></ghost><empty path='characters/empty/'/>";
 
     /// <summary>As in the host, the mod's module is created before any level loads.</summary>
     static Maps()

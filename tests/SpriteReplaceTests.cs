@@ -59,15 +59,16 @@ public class SpriteReplaceTests
 
     [Theory]
     [InlineData("affectedTypes='Celeste.Player'", New + " decals/rock decals/rock")]
-    [InlineData("targetIDs='3'", Old + " decals/rock other/rock")]
+    [InlineData("targetIDs='3,4'", Old + " decals/rock other/rock")]
     public void SelectsByTypeInItsZoneOrByIDAnywhere(string selection, string paths)
     {
-        Level level = Maps.Load(Maps.Decal(2, 32) + Maps.Decal(3, 100), Replace(0, "spritePath='characters/other' " + selection));
+        Level level = Maps.Load(Maps.Decal(2, 32) + Maps.Decal(3, 100) + "<e name='unknown' id='4' x='1' y='0'/>", Replace(0, "spritePath='characters/other' " + selection));
         Assert.Equal(paths, Paths(level.Player(), level.Named("CustomDecal"), level.Named("CustomDecal", 1)));
     }
 
     [Theory]
     [InlineData("None", false, New + " other/rock other/moss other/idle00 other/idle01 other/idle02")]
+    [InlineData("All", false, New + " other/rock other/moss other/idle00 other/idle01 other/idle02")]
     [InlineData("Images", false, New + " otherrock othersub/moss other/idle00 other/idle01 other/idle02")]
     [InlineData("Images", true, "other/idle00 other/idle01 other/run00 otherrock othersub/moss other/idle00")]
     [InlineData("Sprites", false, "other/player/idle00 other/player/idle01 other/player/run00 other/rock other/moss other/ghost/idle00")]
@@ -77,6 +78,7 @@ public class SpriteReplaceTests
         Entity decal = level.Named("CustomDecal");
         decal.Add(new Image(GFX.Game["decals/sub/moss"]));
         decal.Add(GFX.SpriteBank.Create("ghost"));
+        decal.Add(GFX.SpriteBank.Create("empty"));
         Enter(level);
         Assert.Equal(paths, Paths(level.Player(), decal));
     }

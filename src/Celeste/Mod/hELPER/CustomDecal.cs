@@ -19,9 +19,9 @@ namespace Celeste.Mod.hELPER
 		/// <summary>Origin point of the sprite (the point around which the sprite will be centred)</summary>
 		public enum Origin { TopLeft, TopMiddle, TopRight, CentreLeft, CentreMiddle, CentreRight, BottomLeft, BottomMiddle, BottomRight };
 		/// <summary>Array of origins to Vector2 offsets: returns the Vector2 offset of a given Origin point</summary>
-		public Vector2[] OriginsToOffsets = { new Vector2(0, 0), new Vector2(0, 0), new Vector2(-1, 0),
-											  new Vector2(0, 0), new Vector2(0, 0), new Vector2(-1, 0),
-											  new Vector2(0, 1), new Vector2(0, 1), new Vector2(-1, 1) };
+		public Vector2[] OriginsToOffsets = { new Vector2(0, 0), new Vector2(0.5f, 0), new Vector2(1, 0),
+											  new Vector2(0, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(1, 0.5f),
+											  new Vector2(0, 1), new Vector2(0.5f, 1), new Vector2(1, 1) };
 
 		// private variables only accessible within CustomDecal object
 		private string spritePath; // string
@@ -54,21 +54,21 @@ namespace Celeste.Mod.hELPER
 			// set parameters for Image
 			Image image = new Image(tex);	
 			// The enum value indexes OriginsToOffsets, so the table must stay in the same order as
-			// Origin. Example: BottomRight (-1, 1) on a 16x8 texture gives an origin of (-16, 8).
+			// Origin. Example: BottomRight (1, 1) on a 16x8 texture gives an origin of (16, 8).
 			image.Origin = MultiplyPerElement(OriginsToOffsets[(int) DecalOrigin], 
 				                              new Vector2(tex.Width, tex.Height)); // multiply in order to get 
 				                                                                   // sprite origin at desired origin
 			image.FlipX 	= flipX;
 			image.FlipY 	= flipY;
 			// Rotation and flips change only the drawn image; the hitbox set below is always an
-			// unrotated box the size of the texture, offset by the same multipliers times that
-			// size.
+			// unrotated box the size of the texture, offset by minus the same multipliers times
+			// that size, so it lies where the unrotated image is drawn.
 			image.Rotation 	= rotation;
 			
 			// finish beginning configuration of Entity
 			Collider = new Hitbox(
-				OriginsToOffsets[(int) DecalOrigin].X * tex.Width,  // specify offset from entity X position of this entity's hitbox
-				OriginsToOffsets[(int) DecalOrigin].Y * tex.Height, // specify offset from entity Y position of this entity's hitbox
+				-OriginsToOffsets[(int) DecalOrigin].X * tex.Width,  // specify offset from entity X position of this entity's hitbox
+				-OriginsToOffsets[(int) DecalOrigin].Y * tex.Height, // specify offset from entity Y position of this entity's hitbox
 				tex.Width, 
 				tex.Height);
 				

@@ -100,7 +100,9 @@ namespace Celeste.Mod.hELPER
                 if (tween != null)
                 {
                     // Stopping and removing the old tween keeps two tweens from writing cutoff at
-                    // once.
+                    // once. One cut short still completes its step, so the next sweep goes back.
+                    if (tween.Active)
+                        tween.OnComplete(tween);
                     tween.Stop();
                     Remove(tween);
                 }

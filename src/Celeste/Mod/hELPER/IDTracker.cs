@@ -79,7 +79,7 @@ namespace Celeste.Mod.hELPER
         public override string ToString()
         {
             return entities.Values
-                .Aggregate("", (acc, e) => { return acc + e.ToString(); });
+                .Aggregate("", (acc, e) => { return acc + e?.ToString(); });
         }
     }
 }

@@ -202,7 +202,7 @@ namespace Celeste.Mod.hELPER
 				string oldPath = texture.AtlasPath;
 				// if there's no common path everything is replaced
 				// otherwise just the common path is replaced
-				if (images.Count() == 1 || (useCommonBasePath & CommonBasePathOption.Images) == 0)
+				if (images.Count() == 1 || (useCommonBasePath & CommonBasePathOption.Images) == 0 || commonBasePath.Length == 0)
 				{
 					// replaces the folder
 					int img_path_sep = Math.Max(oldPath.LastIndexOf('/'), oldPath.LastIndexOf('\\'));
@@ -266,7 +266,7 @@ namespace Celeste.Mod.hELPER
 				bool useOldAtlas = dynamicData.Get<Atlas>("atlas") == null;
 				bool usedSubP = false;
 				string commonSubPath = null;
-				Logger.Log(nameof(hELPER), $"Replacing sprite path {((useCommonBasePath & CommonBasePathOption.Sprites) != 0 ? (commonBasePath) : (s.Path ?? "<NULL>"))} with path {spritePath}. {{{animations.First().Key}, {animations.First().Value.Frames[0].AtlasPath ?? "<NULL>"}, {useOldAtlas}}}");
+				Logger.Log(nameof(hELPER), $"Replacing sprite path {((useCommonBasePath & CommonBasePathOption.Sprites) != 0 ? (commonBasePath) : (s.Path ?? "<NULL>"))} with path {spritePath}. {{{animations.FirstOrDefault().Key}, {animations.FirstOrDefault().Value?.Frames[0].AtlasPath ?? "<NULL>"}, {useOldAtlas}}}");
 				// Set before building frames, because the frame paths below are relative to Path.
 				s.Path = spritePath;
 				foreach (KeyValuePair<string, Sprite.Animation> kvp in animations)
@@ -279,7 +279,7 @@ namespace Celeste.Mod.hELPER
 					// Drops the frame number: "player/idle00" becomes "player/idle".
 					string imageBasePath = kvp.Value.Frames[0].AtlasPath?.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
 					string newPath = imageBasePath ?? kvp.Key;
-					if ((useCommonBasePath & CommonBasePathOption.Sprites) != 0 && !commonBasePath.Equals("[NULL]"))
+					if ((useCommonBasePath & CommonBasePathOption.Sprites) != 0 && !commonBasePath.Equals("[NULL]") && commonBasePath.Length > 0)
 					{
 						newPath = newPath.Replace(commonBasePath, "");
 					}
@@ -317,7 +317,7 @@ namespace Celeste.Mod.hELPER
 						int atlasPathIndex = Math.Max(imageBasePath?.LastIndexOf('\\') ?? -1, imageBasePath?.LastIndexOf('/') ?? -1);
 						if (atlasPathIndex < 0)
 						{
-							atlasPathIndex = 0;
+							atlasPathIndex = -1;
 						}
 						// replaces subdirectory with atlas directory for image name
 						newPath = $"{newPath.Substring(0, oldPathIndex)}/{imageBasePath?.Substring(atlasPathIndex + 1) ?? kvp.Key}";
