@@ -23,7 +23,7 @@ namespace Celeste.Mod.hELPER
         public ColourChangeTrigger(EntityData data, Vector2 offset) : base(data, offset)
         {
             // get EntityData about colour change
-            string unparsedARGB = data.Attr("colour").TrimStart(new char[] { '#' });
+            string unparsedARGB = data.Attr("colour").TrimStart('#');
 
             // parse colour from ARGB to Color (r, g, b) and alpha
             int a = Convert.ToInt32(unparsedARGB.Substring(0, 2), 16);
@@ -55,7 +55,7 @@ namespace Celeste.Mod.hELPER
             base.Awake(scene);
 
             // colours the images that are attached to entities with type fullname contained in affectedTypes
-            ((Level)SceneAs<Level>()).Entities
+            SceneAs<Level>().Entities
                 .Where((Entity entity) =>
                 {
                     // Only each entity's Position is tested, with edges included; the size of its

@@ -88,7 +88,7 @@ namespace Celeste.Mod.hELPER
         private void OnPlayer(Player player) // kills player
         {
             // A zero vector gives the death no push direction.
-            player.Die(new Vector2(0, 0));
+            player.Die(Vector2.Zero);
         }
 	}
 }

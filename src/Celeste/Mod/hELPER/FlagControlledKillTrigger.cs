@@ -22,7 +22,7 @@ namespace Celeste.Mod.hELPER
 			// kills.
 			if (AssignedFlag.Equals("") || SceneAs<Level>().Session.GetFlag(AssignedFlag))
 			{
-				player.Die(new Vector2(0), false, true);
+				player.Die(Vector2.Zero, false, true);
 			}
 		}
 	}

@@ -68,10 +68,8 @@ namespace Celeste.Mod.hELPER
                                             LightBeam self, float offset, 
                                             float width, float length, float alpha)
         {
-            if (self is FlagControlledLightBeam)
+            if (self is FlagControlledLightBeam fself)
             {
-                FlagControlledLightBeam fself = (FlagControlledLightBeam) self; // to make compiler not complain
-
                 // Rays whose edge lies on one side of cutoff are drawn at PartialLength; which
                 // side is chosen flips whenever flipped and reversed stop being equal.
                 if (((offset - fself.direction * width / 2) < fself.cutoff) == (fself.flipped == fself.reversed))

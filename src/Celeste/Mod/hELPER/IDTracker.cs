@@ -39,11 +39,11 @@ namespace Celeste.Mod.hELPER
             // assign the entities when added to scene
 
             // linq stuff:
-            entities = ((Level)(entity.SceneAs<Level>()))
+            entities = entity.SceneAs<Level>()
                 .Session.LevelData
                     .Entities
                         .Where((EntityData data) => { return IDs.Contains(data.ID); })
-                            .ToDictionary(data => data.ID, data => ((Level)(base.SceneAs<Level>()))
+                            .ToDictionary(data => data.ID, data => base.SceneAs<Level>()
                                                                     .Entities
                                                                         .Where((Entity e) => e.Position == data.Position + SceneAs<Level>().LevelOffset)
                                                                             .FirstOrDefault());

@@ -125,7 +125,7 @@ namespace Celeste.Mod.hELPER
               mul;
               then branch to the store instruction
             */
-            cursor.Emit(Mono.Cecil.Cil.OpCodes.Ldc_R4, (float)40);
+            cursor.Emit(Mono.Cecil.Cil.OpCodes.Ldc_R4, 40f);
             cursor.Emit(Mono.Cecil.Cil.OpCodes.Add);
             cursor.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0);
             cursor.Emit(Mono.Cecil.Cil.OpCodes.Ldfld, Player_moveX);
