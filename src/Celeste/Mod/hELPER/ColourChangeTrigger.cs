@@ -26,16 +26,16 @@ namespace Celeste.Mod.hELPER
             string unparsedARGB = data.Attr("colour").TrimStart('#');
 
             // parse colour from ARGB to Color (r, g, b) and alpha
-            int a = Convert.ToInt32(unparsedARGB.Substring(0, 2), 16);
             // The attribute must hold at least eight hex digits in AARRGGBB order after any
             // leading '#', or Substring throws. Example: "#80FF0000" gives alpha 128, red 255,
             // green 0, blue 0.
-            int b = Convert.ToInt32(unparsedARGB.Substring(2, 2), 16);
-            int c = Convert.ToInt32(unparsedARGB.Substring(4, 2), 16);
-            int d = Convert.ToInt32(unparsedARGB.Substring(6, 2), 16);
+            int alpha = Convert.ToInt32(unparsedARGB.Substring(0, 2), 16);
+            int red = Convert.ToInt32(unparsedARGB.Substring(2, 2), 16);
+            int green = Convert.ToInt32(unparsedARGB.Substring(4, 2), 16);
+            int blue = Convert.ToInt32(unparsedARGB.Substring(6, 2), 16);
 
             // Color takes (r, g, b, a), so the first parsed byte becomes alpha.
-            colour = new Color(b, c, d, a);
+            colour = new Color(red, green, blue, alpha);
 
             // get EntityData about affected types
             affectedTypes = data.Attr("affectedTypes").Split(',').Distinct() // to get rid of duplicates

@@ -63,7 +63,7 @@ namespace Celeste.Mod.hELPER
             cursor.TryGotoNext(instruction => instruction.OpCode == Mono.Cecil.Cil.OpCodes.Stind_R4);
 
             // label this position (insert non-logical exit point at the store instruction)
-            ILLabel otherLoadPoint = cursor.MarkLabel();
+            ILLabel storePoint = cursor.MarkLabel();
 
             // go back to the Ldflda instructions
             cursor.TryGotoPrev(instruction => instruction.OpCode == Mono.Cecil.Cil.OpCodes.Ldflda);
@@ -135,7 +135,7 @@ namespace Celeste.Mod.hELPER
             cursor.Emit(Mono.Cecil.Cil.OpCodes.Mul);
 
             // jump to before store instruction
-            cursor.Emit(Mono.Cecil.Cil.OpCodes.Br_S, otherLoadPoint);
+            cursor.Emit(Mono.Cecil.Cil.OpCodes.Br_S, storePoint);
         }
     }
 }

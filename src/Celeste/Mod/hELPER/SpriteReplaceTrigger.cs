@@ -226,15 +226,15 @@ namespace Celeste.Mod.hELPER
 		private string CommonStart(string a, string b)
 		{
 			string commonPath = "";
-			for (int print = 1; print <= b.Length; print += 1)
+			for (int length = 1; length <= b.Length; length += 1)
 			{
-				if (!a.StartsWith(b.Substring(0, print)))
+				if (!a.StartsWith(b.Substring(0, length)))
 				{
 					break;
 				}
 				else
 				{
-					commonPath = b.Substring(0, print);
+					commonPath = b.Substring(0, length);
 				}
 			}
 			return commonPath;
@@ -309,10 +309,10 @@ namespace Celeste.Mod.hELPER
 					{
 						// Keeps newPath's folder but takes the file name from the old atlas path.
 						// For example, "a/run" with "x/y/dash" gives "a/dash".
-						int oldPathIndex = Math.Max(newPath.LastIndexOf('\\'), newPath.LastIndexOf('/'));
-						if (oldPathIndex < 0)
+						int newPathIndex = Math.Max(newPath.LastIndexOf('\\'), newPath.LastIndexOf('/'));
+						if (newPathIndex < 0)
 						{
-							oldPathIndex = 0;
+							newPathIndex = 0;
 						}
 						int atlasPathIndex = Math.Max(imageBasePath?.LastIndexOf('\\') ?? -1, imageBasePath?.LastIndexOf('/') ?? -1);
 						if (atlasPathIndex < 0)
@@ -320,7 +320,7 @@ namespace Celeste.Mod.hELPER
 							atlasPathIndex = -1;
 						}
 						// replaces subdirectory with atlas directory for image name
-						newPath = $"{newPath.Substring(0, oldPathIndex)}/{imageBasePath?.Substring(atlasPathIndex + 1) ?? kvp.Key}";
+						newPath = $"{newPath.Substring(0, newPathIndex)}/{imageBasePath?.Substring(atlasPathIndex + 1) ?? kvp.Key}";
 					}
 					// Forces exactly one leading slash: "a/dash" becomes "/a/dash".
 					newPath = $"/{newPath.TrimStart('/', '\\')}";
